@@ -64,6 +64,7 @@ namespace UnInstaller_Create_Class
                 string customPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 customPath = customPath + "\\NordeRex\\CONTROL\\UnInstaller";
 
+                Directory.CreateDirectory(customPath);
                 // Overwrite is true so a reinstall replaces earlier copies instead of throwing.
                 File.Copy(msiFile, customPath + "\\CONTROL Package.msi", true);
 
