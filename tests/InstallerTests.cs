@@ -42,19 +42,25 @@ namespace CONTROL.Tests
             typeof(Form1).Assembly.EntryPoint.Invoke(null, null);
         }
 
+        // Runs the program's Main, agrees in its window and gives the window's type.
+        private static Type RunInstallerAndAgree()
+        {
+            Type shown = null;
+            RunInstaller(form =>
+            {
+                shown = form.GetType();
+                form.AcceptButton.PerformClick();
+            });
+            return shown;
+        }
+
         [Fact]
         public void InstallAgreedRecordsConsentAndStartsPackage()
         {
             using (Sandbox sandbox = new Sandbox())
             {
                 LayPackage(sandbox);
-                Type shown = null;
-
-                RunInstaller(form =>
-                {
-                    shown = form.GetType();
-                    form.AcceptButton.PerformClick();
-                });
+                Type shown = RunInstallerAndAgree();
 
                 Assert.Equal(typeof(Form1), shown);
                 Assert.Equal("True", Sandbox.UserAgreed());
@@ -83,13 +89,7 @@ namespace CONTROL.Tests
             {
                 LayPackage(sandbox);
                 Sandbox.SetValue(Registry.LocalMachine, Sandbox.ProductKey, "IsInstalled", "1");
-                Type shown = null;
-
-                RunInstaller(form =>
-                {
-                    shown = form.GetType();
-                    form.AcceptButton.PerformClick();
-                });
+                Type shown = RunInstallerAndAgree();
 
                 Assert.Equal(typeof(Form2), shown);
                 Assert.Equal("True", Sandbox.UserAgreed());

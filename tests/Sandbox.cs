@@ -26,7 +26,7 @@ namespace CONTROL.Tests
         public readonly string DataFolder;
         private readonly string oldFolder = Directory.GetCurrentDirectory();
         private readonly string oldDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        private readonly string[] createdKeys;
+        private readonly string createdRunKey;
 
         public Sandbox()
         {
@@ -34,15 +34,8 @@ namespace CONTROL.Tests
             Directory.CreateDirectory(Folder);
             Directory.SetCurrentDirectory(Folder);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataFolder);
-            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\NordeRex", false);
-            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\NordeRex", false);
-            DeleteRunValue();
-            createdKeys = new[]
-            {
-                FirstMissingKey(Registry.CurrentUser, ProductKey),
-                FirstMissingKey(Registry.LocalMachine, ProductKey),
-                FirstMissingKey(Registry.LocalMachine, RunKey)
-            };
+            DeleteProductKeysAndRunValue();
+            createdRunKey = FirstMissingKey(Registry.LocalMachine, RunKey);
         }
 
         public static string UserAgreed()
@@ -82,18 +75,18 @@ namespace CONTROL.Tests
             Directory.SetCurrentDirectory(oldFolder);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldDataHome);
             File.Delete(StartMenuShortcut);
-            DeleteRunValue();
-            Registry.CurrentUser.DeleteSubKeyTree(createdKeys[0], false);
-            Registry.LocalMachine.DeleteSubKeyTree(createdKeys[1], false);
-            if (createdKeys[2] != null)
+            DeleteProductKeysAndRunValue();
+            if (createdRunKey != null)
             {
-                Registry.LocalMachine.DeleteSubKeyTree(createdKeys[2], false);
+                Registry.LocalMachine.DeleteSubKeyTree(createdRunKey, false);
             }
             Directory.Delete(Folder, true);
         }
 
-        private static void DeleteRunValue()
+        private static void DeleteProductKeysAndRunValue()
         {
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\NordeRex", false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\NordeRex", false);
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(RunKey, true))
             {
                 key?.DeleteValue(RunValue, false);
@@ -101,7 +94,7 @@ namespace CONTROL.Tests
         }
 
         // The shallowest key of the path that does not exist yet: deleting it removes all that a
-        // test creates along the path.
+        // test creates along the path. The product's keys need none: no test starts with them.
         private static string FirstMissingKey(RegistryKey root, string path)
         {
             string[] parts = path.Split('\\');
