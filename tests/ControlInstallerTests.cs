@@ -32,7 +32,7 @@ namespace CONTROL.Tests
                 string uninstaller = sandbox.DataFolder + "\\NordeRex\\CONTROL\\UnInstaller";
                 Assert.Equal("package", File.ReadAllText(uninstaller + "\\CONTROL Package.msi"));
                 Assert.Equal("installer", File.ReadAllText(uninstaller + "\\CONTROLInstaller.exe"));
-                Assert.Contains("TargetPath=" + uninstaller, File.ReadAllLines(Sandbox.StartMenuShortcut));
+                Assert.Contains("TargetPath=" + uninstaller + "\\CONTROLInstaller.exe", File.ReadAllLines(Sandbox.StartMenuShortcut));
                 Assert.Null(Sandbox.UserAgreed());
             }
         }

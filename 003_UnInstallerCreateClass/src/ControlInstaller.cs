@@ -73,7 +73,8 @@ namespace UnInstaller_Create_Class
                 WshShell wshShell = new WshShell();
                 IWshRuntimeLibrary.IWshShortcut shortcutFile = (IWshRuntimeLibrary.IWshShortcut)wshShell.CreateShortcut(countermeasuresFilePath + "\\CONTROL UnInstaller.lnk");
 
-                shortcutFile.TargetPath = customPath;
+                shortcutFile.TargetPath = customPath + "\\CONTROLInstaller.exe";
+                shortcutFile.WorkingDirectory = customPath;
                 shortcutFile.Description = "CONTROL UnInstaller Shortcut";
                 shortcutFile.Save();
             }
