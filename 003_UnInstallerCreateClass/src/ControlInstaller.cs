@@ -53,14 +53,14 @@ namespace UnInstaller_Create_Class
             // GetDirectoryName drops the last path segment, so a SrcDir of "C:\Setup\" gives
             // "C:\Setup" and one of "C:\Setup\x.msi" also gives "C:\Setup".
             string srcDir = Path.GetDirectoryName(Context.Parameters["SrcDir"]);
-            string UnInstallerExe = srcDir + "\\CONTROLInstaller.exe";
+            string unInstallerExe = srcDir + "\\CONTROLInstaller.exe";
             string msiFile = srcDir + "\\CONTROL Package.msi";
 
             // The copy and the start-menu shortcut are made only when both the exe and the msi sit
             // beside the setup. If either is missing, this block is skipped with no message.
-            if (File.Exists(UnInstallerExe) && File.Exists(msiFile))
+            if (File.Exists(unInstallerExe) && File.Exists(msiFile))
             {
-                string countermeasuresFilePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.StartMenu);
+                string startMenuPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.StartMenu);
                 string customPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 customPath = customPath + "\\NordeRex\\CONTROL\\UnInstaller";
 
@@ -68,10 +68,10 @@ namespace UnInstaller_Create_Class
                 // Overwrite is true so a reinstall replaces earlier copies instead of throwing.
                 File.Copy(msiFile, customPath + "\\CONTROL Package.msi", true);
 
-                File.Copy(UnInstallerExe, customPath + "\\CONTROLInstaller.exe", true);
+                File.Copy(unInstallerExe, customPath + "\\CONTROLInstaller.exe", true);
 
                 WshShell wshShell = new WshShell();
-                IWshRuntimeLibrary.IWshShortcut shortcutFile = (IWshRuntimeLibrary.IWshShortcut)wshShell.CreateShortcut(countermeasuresFilePath + "\\CONTROL UnInstaller.lnk");
+                IWshRuntimeLibrary.IWshShortcut shortcutFile = (IWshRuntimeLibrary.IWshShortcut)wshShell.CreateShortcut(startMenuPath + "\\CONTROL UnInstaller.lnk");
 
                 shortcutFile.TargetPath = customPath + "\\CONTROLInstaller.exe";
                 shortcutFile.WorkingDirectory = customPath;
@@ -79,16 +79,16 @@ namespace UnInstaller_Create_Class
                 shortcutFile.Save();
             }
 
-            string programFilesx86Dir1 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            string programFilesDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 
-            string shortcutPath = Path.Combine(programFilesx86Dir1, @"NordeRex\CONTROL\Desktop\Shortcut\StartupRun.lnk");
+            string shortcutPath = Path.Combine(programFilesDir, @"NordeRex\CONTROL\Desktop\Shortcut\StartupRun.lnk");
 
             // The shortcut is built only once. The Users rule is added only when it is created, so
             // an existing shortcut keeps whatever ACL it already has.
             if (!File.Exists(shortcutPath))
             {
-                string startupRunFolderPath = Path.Combine(programFilesx86Dir1, @"NordeRex\CONTROL\StartUp");
-                string startupRunExePath = Path.Combine(programFilesx86Dir1, @"NordeRex\CONTROL\StartUp\CONTROL StartupRun.exe");
+                string startupRunFolderPath = Path.Combine(programFilesDir, @"NordeRex\CONTROL\StartUp");
+                string startupRunExePath = Path.Combine(programFilesDir, @"NordeRex\CONTROL\StartUp\CONTROL StartupRun.exe");
 
                 WshShell shell = new WshShell();
                 IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(shortcutPath);
@@ -110,17 +110,17 @@ namespace UnInstaller_Create_Class
 
             // File locations
             string desktopDirectory = System.Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-            string exeFilePath = System.IO.Path.Combine(desktopDirectory, "CONTROL PRIMARY.lnk");
+            string primaryShortcutPath = System.IO.Path.Combine(desktopDirectory, "CONTROL PRIMARY.lnk");
 
             // Check if file exists.
-            if (File.Exists(exeFilePath))
+            if (File.Exists(primaryShortcutPath))
             {
-                System.Security.AccessControl.FileSecurity fileSecurity = File.GetAccessControl(exeFilePath);
+                System.Security.AccessControl.FileSecurity fileSecurity = File.GetAccessControl(primaryShortcutPath);
                 System.Security.AccessControl.FileSystemAccessRule accessRule = new System.Security.AccessControl.FileSystemAccessRule("Users",
                     System.Security.AccessControl.FileSystemRights.ReadAndExecute,
                     System.Security.AccessControl.AccessControlType.Allow);
                 fileSecurity.AddAccessRule(accessRule);
-                File.SetAccessControl(exeFilePath, fileSecurity);
+                File.SetAccessControl(primaryShortcutPath, fileSecurity);
             }
 
             string subKeyName = "SOFTWARE\\NordeRex\\CONTROL";
@@ -181,8 +181,8 @@ namespace UnInstaller_Create_Class
             // stop the later ones.
             base.Uninstall(state);
 
-            string countermeasuresFilePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.StartMenu);
-            string shortcutFilePath = countermeasuresFilePath + "\\CONTROL UnInstaller.lnk";
+            string startMenuPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.StartMenu);
+            string shortcutFilePath = startMenuPath + "\\CONTROL UnInstaller.lnk";
 
             if (File.Exists(shortcutFilePath))
             {
@@ -190,35 +190,35 @@ namespace UnInstaller_Create_Class
                 {
                     File.Delete(shortcutFilePath);
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    System.Windows.Forms.MessageBox.Show(ex1.Message);
+                    System.Windows.Forms.MessageBox.Show(ex.Message);
                 }
             }
 
-            string programFilesx86Dir1 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-            string shortcutPath1 = Path.Combine(programFilesx86Dir1, @"NordeRex\CONTROL\Desktop\Shortcut\StartupRun.lnk");
+            string programFilesDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            string shortcutPath = Path.Combine(programFilesDir, @"NordeRex\CONTROL\Desktop\Shortcut\StartupRun.lnk");
 
-            if (File.Exists(shortcutPath1))
+            if (File.Exists(shortcutPath))
             {
                 try
                 {
-                    File.Delete(shortcutPath1);
+                    File.Delete(shortcutPath);
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    System.Windows.Forms.MessageBox.Show(ex1.Message);
+                    System.Windows.Forms.MessageBox.Show(ex.Message);
                 }
             }
 
-            string drcKeyPath = Path.Combine(programFilesx86Dir1, @"NordeRex\CONTROL\CONTROLwatch\DrcFolder\MQL5DrcLog.bin");
+            string drcLogPath = Path.Combine(programFilesDir, @"NordeRex\CONTROL\CONTROLwatch\DrcFolder\MQL5DrcLog.bin");
             // The .bin file holds the add-on's target folder as UTF-16 text. The first two
             // characters are dropped before use, so a file shorter than two characters makes
             // Substring throw.
-            if (File.Exists(drcKeyPath))
+            if (File.Exists(drcLogPath))
             {
                 // Read the .bin file as binary data
-                byte[] binaryData = File.ReadAllBytes(drcKeyPath);
+                byte[] binaryData = File.ReadAllBytes(drcLogPath);
 
                 // Convert the binary data to a string
                 string text = Encoding.Unicode.GetString(binaryData);
@@ -228,79 +228,79 @@ namespace UnInstaller_Create_Class
 
                 // Deletes of the terminal's add-on files fail silently, so a locked file in the
                 // terminal does not show a message or stop the uninstall.
-                string sourcePath1 = Path.Combine(path, "Libraries\\RuleDefender2.exe");
-                if (File.Exists(sourcePath1))
+                string addOnPath = Path.Combine(path, "Libraries\\RuleDefender2.exe");
+                if (File.Exists(addOnPath))
                 {
                     try
                     {
-                        File.Delete(sourcePath1);
+                        File.Delete(addOnPath);
                     }
                     catch (Exception)
                     {
                     }
                 }
-                sourcePath1 = Path.Combine(path, "Libraries\\RuleDefenderDLL.dll");
-                if (File.Exists(sourcePath1))
+                addOnPath = Path.Combine(path, "Libraries\\RuleDefenderDLL.dll");
+                if (File.Exists(addOnPath))
                 {
                     try
                     {
-                        File.Delete(sourcePath1);
+                        File.Delete(addOnPath);
                     }
                     catch (Exception)
                     {
                     }
                 }
-                sourcePath1 = Path.Combine(path, "Indicators\\CONTROL.ex5");
-                if (File.Exists(sourcePath1))
+                addOnPath = Path.Combine(path, "Indicators\\CONTROL.ex5");
+                if (File.Exists(addOnPath))
                 {
                     try
                     {
-                        File.Delete(sourcePath1);
+                        File.Delete(addOnPath);
                     }
                     catch (Exception)
                     {
                     }
                 }
-                sourcePath1 = Path.Combine(path, "Experts\\CONTROLMANAGER.ex5");
-                if (File.Exists(sourcePath1))
+                addOnPath = Path.Combine(path, "Experts\\CONTROLMANAGER.ex5");
+                if (File.Exists(addOnPath))
                 {
                     try
                     {
-                        File.Delete(sourcePath1);
+                        File.Delete(addOnPath);
                     }
                     catch (Exception)
                     {
                     }
                 }
                 // Deletes the whole CONTROL library folder recursively.
-                sourcePath1 = Path.Combine(path, "Libraries\\CONTROL");
-                if (Directory.Exists(sourcePath1))
+                addOnPath = Path.Combine(path, "Libraries\\CONTROL");
+                if (Directory.Exists(addOnPath))
                 {
                     try
                     {
-                        Directory.Delete(sourcePath1, true);
+                        Directory.Delete(addOnPath, true);
                     }
                     catch (Exception)
                     {
                     }
                 }
-                sourcePath1 = Path.Combine(path, "Files\\CONTROLParamFile");
-                if (File.Exists(sourcePath1))
+                addOnPath = Path.Combine(path, "Files\\CONTROLParamFile");
+                if (File.Exists(addOnPath))
                 {
                     try
                     {
-                        File.Delete(sourcePath1);
+                        File.Delete(addOnPath);
                     }
                     catch (Exception)
                     {
                     }
                 }
-                sourcePath1 = Path.Combine(path, "Files\\CONTROLSLFile");
-                if (File.Exists(sourcePath1))
+                addOnPath = Path.Combine(path, "Files\\CONTROLSLFile");
+                if (File.Exists(addOnPath))
                 {
                     try
                     {
-                        File.Delete(sourcePath1);
+                        File.Delete(addOnPath);
                     }
                     catch (Exception)
                     {
@@ -311,7 +311,7 @@ namespace UnInstaller_Create_Class
                 {
                     // The .bin is removed only after the files it points to. It is the only record
                     // of that folder, and it is deleted even if some of those files remained.
-                    File.Delete(drcKeyPath);
+                    File.Delete(drcLogPath);
                 }
                 catch (Exception ex)
                 {
@@ -337,18 +337,18 @@ namespace UnInstaller_Create_Class
                 }
             }
 
-            string prgYkeyname = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run";
-            string valueR = "CONTROLwatch StartUp";
+            string runKeyName = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run";
+            string runValueName = "CONTROLwatch StartUp";
 
             // The autostart entry lives under HKLM, so opening it writable needs administrator
             // rights. A failure is only shown in a message box.
-            if (RegistryValueExists(Registry.LocalMachine, prgYkeyname, valueR))
+            if (RegistryValueExists(Registry.LocalMachine, runKeyName, runValueName))
             {
                 try
                 {
-                    using (RegistryKey subKey = Registry.LocalMachine.OpenSubKey(prgYkeyname, true))
+                    using (RegistryKey subKey = Registry.LocalMachine.OpenSubKey(runKeyName, true))
                     {
-                        subKey.DeleteValue(valueR);
+                        subKey.DeleteValue(runValueName);
                     }
                 }
                 catch (Exception ex)
